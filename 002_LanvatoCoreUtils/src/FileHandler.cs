@@ -848,7 +848,7 @@ namespace Lanvato.Core.Utils
 
                 // Creates a directory junction at dst pointing to src. An exit code of 0 is the
                 // only success.
-                var res = Executer.RunAndWait("cmd.exe", $"/C mklink /j \"{dst}\" \"{src}\"");
+                var res = Executer.RunAndWait("cmd.exe", $"/C mklink /j \"{dst}\" \"{src}\"", null, ProcessType.Normal);
 
                 if (res == 0)
                     return new FileResponse(FileErrorCode.OK, null);

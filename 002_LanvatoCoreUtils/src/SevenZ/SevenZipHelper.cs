@@ -30,8 +30,8 @@ namespace Lanvato.Core.Utils.SevenZ
         /// </summary>
         private static string SevenFile = FileHandler.GetWorkDir() + @"\ext\7z\7z.exe";//zip
         /// <summary>
-        /// Wrapped in quotes so that a work directory containing spaces stays a single command-line
-        /// token.
+        /// Wrapped in quotes so that a work directory containing spaces stays a single token in log
+        /// text; a process FileName takes SevenFile itself.
         /// </summary>
         private static string Seven7Path => "\"" + SevenFile + "\"";
 
@@ -171,7 +171,7 @@ namespace Lanvato.Core.Utils.SevenZ
             }
             try
             {
-                m_process.SetArguments(Seven7Path, m_args);
+                m_process.SetArguments(SevenFile, m_args);
                 // Exited is hooked before Start so an exit that happens quickly is not missed.
                 if (!sync)
                     m_process.Exited += OnExited;
@@ -344,7 +344,7 @@ namespace Lanvato.Core.Utils.SevenZ
 
             try
             {
-                m_process.SetArguments(Seven7Path, m_args);
+                m_process.SetArguments(SevenFile, m_args);
                 if (!sync)
                     m_process.Exited += OnExited;
                 m_process.Start();
@@ -499,7 +499,7 @@ namespace Lanvato.Core.Utils.SevenZ
 
             try
             {
-                return ProcessManager.RunProcessWithOutPut(Seven7Path, args);
+                return ProcessManager.RunProcessWithOutPut(SevenFile, args);
             }
             catch (Exception ex)
             {
@@ -514,15 +514,15 @@ namespace Lanvato.Core.Utils.SevenZ
         /// </summary>
         private static List<string> ChecNotZipkFiles(List<string> sourceFiles, string sourceDir, string targetFileName)
         {
-            // A trailing backslash is added so that stripping the prefix leaves relative names,
+            // A trailing separator is added so that stripping the prefix leaves relative names,
             // e.g. C:\d\x.txt becomes x.txt.
-            if (FileHandler.IsDir(sourceDir) && sourceDir.LastIndexOf('\\') < sourceDir.Length - 1)
+            if (FileHandler.IsDir(sourceDir) && sourceDir.LastIndexOf(Path.DirectorySeparatorChar) < sourceDir.Length - 1)
             {
-                sourceDir += "\\";
+                sourceDir += Path.DirectorySeparatorChar;
             }
             else if (FileHandler.IsFile(sourceDir))
             {
-                sourceDir = FileHandler.GetFileDir(sourceDir) + "\\";
+                sourceDir = FileHandler.GetFileDir(sourceDir) + Path.DirectorySeparatorChar;
             }
 
             string fileLists = ListZipFile(targetFileName);

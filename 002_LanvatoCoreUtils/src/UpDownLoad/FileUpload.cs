@@ -102,8 +102,8 @@ namespace Lanvato.Core.Utils.UpDownLoad
         /// </summary>
         public void Cancel()
         {
-            // Cancel only sets flags; the running curl transfer is not interrupted by this method,
-            // and a later result can overwrite ErrorCode.
+            // Cancel only sets flags; the running curl transfer stops at its next progress
+            // callback, which throws CancelException.
             Cancelled = true;
             ErrorCode = UpDownCode.CANCEL;
         }
@@ -220,6 +220,10 @@ namespace Lanvato.Core.Utils.UpDownLoad
         {
             // Progress reports upload bytes sent then total; returning 0 tells libcurl to
             // continue, while nonzero would abort.
+            if (Cancelled)
+            {
+                throw new CancelException();
+            }
             Progress?.Invoke((long)ulNow, (long)ulTotal);
             return 0;
         }

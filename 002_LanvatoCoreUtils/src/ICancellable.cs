@@ -1,0 +1,7 @@
+namespace Lanvato.Core.Utils
+{
+    public interface ICancellable
+    {
+        void Cancel();
+    }
+}

@@ -1,0 +1,9 @@
+namespace Lanvato.Core.Utils.ProcessMgr
+{
+    public enum ProcessType
+    {
+        Normal,
+        GameProcess,
+        SevenZip,
+    }
+}
