@@ -21,6 +21,16 @@ namespace Updater.Config
 			get;
 			set;
 		} = "https://log.launcher.example/salog";
+		public string UrgentLogUrl
+		{
+			get;
+			set;
+		} = "https://log.launcher.example/urgent-log";
+		public string CommonSettingServer
+		{
+			get;
+			set;
+		} = "https://log.launcher.example";
 		public bool TestDump
 		{
 			get;

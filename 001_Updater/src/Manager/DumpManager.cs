@@ -187,7 +187,7 @@ namespace Updater.Manager
 
             var dumpDirPath = Path.Combine(LocalDataHelper.DumpPath, eMd5);
             var r = FileHandler.CreateDir(dumpDirPath);
-            if (r.Code != DialogResultCode.OK)
+            if (r.Code != FileErrorCode.OK)
             {
                 UrgentLog.Fatal("[StartDump] create folder:" + dumpDirPath + " failed", "StartDump");
                 return;

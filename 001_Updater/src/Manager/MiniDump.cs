@@ -10,9 +10,14 @@ namespace Updater.Manager
     /// </summary>
     public static class MiniDump
     {
-        public struct MinidumpExceptionInfo
+        public enum MiniDumpType
         {
-            public Int32 ThreadId;
+            Normal = 0,
+        }
+
+        public struct MiniDumpExceptionInformation
+        {
+            public UInt32 ThreadId;
             public IntPtr ExceptionPointers;
             public Boolean ClientPointers;
         }

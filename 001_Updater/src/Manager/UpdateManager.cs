@@ -9,9 +9,7 @@ using System.Windows;
 using Lanvato.Core.Utils;
 using Lanvato.Core.Utils.SevenZ;
 using Lanvato.Core.Utils.UpDownLoad;
-using Lanvato.Core.Objects.Md5;
 using Lanvato.Core.Network;
-using Lanvato.Core.Network.Interface;
 
 using Update.Config;
 using Updater.Config;

@@ -53,7 +53,7 @@ namespace Updater.Manager
             this.PatchPath = patchPath;
             // Base URL has the form .../MCLauncher_{channel}_{version}/. Every manifest key is
             // appended to it unchanged.
-            m_rootUrl = string.Format("https://cdn.launcher.example/MCLauncher_{0}_{1}/",Update.Config.UpdateConfig.ChannelName,CurrentVersion);
+            m_rootUrl = string.Format("{0}/MCLauncher_{1}_{2}/",UpdateManager.Config.CdnUrl,Update.Config.UpdateConfig.ChannelName,CurrentVersion);
         }
 
         /// <summary>

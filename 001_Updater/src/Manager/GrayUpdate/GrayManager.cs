@@ -42,7 +42,6 @@ namespace Updater.Manager.GrayUpdate
 
     class GrayManager : Singleton<GrayManager>
     {
-        const string WebServer = "https://log.launcher.example";
         /// <summary>
         /// Staged rollout is offered only on the "zenvalor" channel, and the comparison is ordinal
         /// and case-sensitive.
@@ -83,7 +82,7 @@ namespace Updater.Manager.GrayUpdate
         {
             CommonSetting.Request request = new CommonSetting.Request();
             request.key = settingKey;
-            string result = UrgentLog.PostSync(WebServer+ CommonSetting.url, request);
+            string result = UrgentLog.PostSync((UpdateManager.AppConfig ?? new Updater.Config.AppConfig()).CommonSettingServer + CommonSetting.url, request);
             if(string.IsNullOrEmpty(result))
             {
                 return null;

@@ -193,7 +193,7 @@ namespace Updater.Manager.Log
 
             try
             {
-                string path = "https://log.launcher.example/urgent-log";
+                string path = (UpdateManager.AppConfig ?? new Updater.Config.AppConfig()).UrgentLogUrl;
                 UrgentLogEntity entity = new UrgentLogEntity();
                 entity.log = JsonConvert.SerializeObject(data);
                 Post(path, entity);
