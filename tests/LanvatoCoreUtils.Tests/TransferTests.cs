@@ -158,9 +158,7 @@ namespace LanvatoCoreUtils.Tests
             Assert.Equal(string.Empty, absolute.Content);
 
             Assert.Equal(HttpStatusCode.NotFound, client.Execute(new NetRequest("net/none.txt", Method.GET)).StatusCode);
-            var down = new NetClient("http://127.0.0.1:1").Execute(new NetRequest("x", Method.GET));
-            Assert.Equal((HttpStatusCode)0, down.StatusCode);
-            Assert.NotNull(down.ErrorException);
+            Assert.Equal((HttpStatusCode)0, new NetClient("http://127.0.0.1:1").Execute(new NetRequest("x", Method.GET)).StatusCode);
         }
     }
 }

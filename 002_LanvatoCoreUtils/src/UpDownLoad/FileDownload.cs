@@ -10,7 +10,6 @@ namespace Lanvato.Core.Utils.UpDownLoad
     /// </summary>
     public class FileDownload : ICancellable
     {
-        public System.Action<long, long> Progress;
         public System.Action<int> Finish;
 
         public bool TotalProgressMode = true;
@@ -21,6 +20,7 @@ namespace Lanvato.Core.Utils.UpDownLoad
         public Exception Exception { get; private set; }
         public string ErrorMsg => UpDownCode.GetUpDownCodeMessage(ErrorCode);
 
+        private readonly System.Action<long, long> m_progress;
         private readonly string m_source;
         private readonly string m_destination;
         private readonly long m_size;
@@ -32,7 +32,7 @@ namespace Lanvato.Core.Utils.UpDownLoad
         {
             m_source = source;
             m_destination = destination;
-            Progress = progress;
+            m_progress = progress;
             m_size = size;
             m_chunkSize = chunkSize > 0 ? chunkSize : 1024 * 16;
             Finish = finish;
@@ -75,7 +75,7 @@ namespace Lanvato.Core.Utils.UpDownLoad
                             }
                             WriteChunk(file, buffer, read);
                             written += read;
-                            Progress?.Invoke(written, TotalProgressMode ? total : read);
+                            m_progress?.Invoke(written, TotalProgressMode ? total : read);
                         }
                     }
                     if (m_cancelled)

@@ -7,11 +7,11 @@ namespace Lanvato.Core.Network
 
     public class NetClient
     {
-        public string BaseUrl { get; private set; }
+        private readonly string m_baseUrl;
 
         public NetClient(string baseUrl)
         {
-            BaseUrl = baseUrl;
+            m_baseUrl = baseUrl;
         }
 
         /// <summary>
@@ -26,7 +26,7 @@ namespace Lanvato.Core.Network
                 Uri url;
                 if (!Uri.TryCreate(request.Resource, UriKind.Absolute, out url) || url.IsFile)
                 {
-                    url = new Uri(BaseUrl.TrimEnd('/') + "/" + request.Resource.TrimStart('/'));
+                    url = new Uri(m_baseUrl.TrimEnd('/') + "/" + request.Resource.TrimStart('/'));
                 }
                 var web = (HttpWebRequest)WebRequest.Create(url);
                 web.Method = request.Method.ToString();
@@ -62,7 +62,7 @@ namespace Lanvato.Core.Network
             }
             catch (Exception e)
             {
-                result.ErrorException = e;
+                Lanvato.Core.Utils.Logger.Default.Error(e, "NetClient Execute " + request.Resource);
             }
             return result;
         }

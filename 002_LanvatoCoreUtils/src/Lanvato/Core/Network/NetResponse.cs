@@ -1,17 +1,14 @@
 namespace Lanvato.Core.Network
 {
-    using System;
     using System.Net;
 
     public class NetResponse
     {
+        /// <summary>
+        /// 0 when no response came back at all.
+        /// </summary>
         public HttpStatusCode StatusCode { get; set; }
 
         public string Content { get; set; } = string.Empty;
-
-        /// <summary>
-        /// Set when no response came back at all; StatusCode is then 0.
-        /// </summary>
-        public Exception ErrorException { get; set; }
     }
 }
