@@ -79,9 +79,10 @@ namespace Lanvato.Core.Utils
         static public string NormalizePath(string path)
         {
             // Full path without trailing separators, in upper case, so strings compare the same
-            // way whatever their casing or trailing slash.
-            return Path.GetFullPath(path)
-                       .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
+            // way whatever their casing or trailing slash. A root keeps its separator.
+            var fullPath = Path.GetFullPath(path);
+            return (fullPath == Path.GetPathRoot(fullPath) ? fullPath
+                       : fullPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar))
                        .ToUpperInvariant();
         }
         /// <summary>
@@ -132,17 +133,20 @@ namespace Lanvato.Core.Utils
             }
         }
 
-        static public void WriteAllLine(string file, List<string> lines)
+        static public FileResponse WriteAllLine(string file, List<string> lines)
         {
+            FileResponse res = new FileResponse(FileErrorCode.OK, null);
             if (lines == null)
-                return;
+                return res;
             try
             {
                 System.IO.File.WriteAllLines(file, lines);
+                return res;
             }
             catch (Exception e)
             {
                 Logger.Default.Error(e, "FileHandler WriteAllLine");
+                return new FileResponse(FileErrorCode.Exception, e);
             }
         }
 
@@ -238,14 +242,15 @@ namespace Lanvato.Core.Utils
         {
             try
             {
-                Stream stream = Assembly.GetEntryAssembly().GetManifestResourceStream(path);
-                if (stream == null)
-                    return null;
-                byte[] bytes = new byte[stream.Length];
-                // A single Read call fills the buffer from stream.Length. The stream is not
-                // disposed here.
-                stream.Read(bytes, 0, bytes.Length);
-                return bytes;
+                using (Stream stream = Assembly.GetEntryAssembly().GetManifestResourceStream(path))
+                {
+                    if (stream == null)
+                        return null;
+                    byte[] bytes = new byte[stream.Length];
+                    // A single Read call fills the buffer from stream.Length.
+                    stream.Read(bytes, 0, bytes.Length);
+                    return bytes;
+                }
             }
             catch (Exception e)
             {
@@ -262,8 +267,8 @@ namespace Lanvato.Core.Utils
                 if (stream == null)
                     return null;
 
-                StreamReader sr = new StreamReader(stream);
-                return sr.ReadToEnd();
+                using (StreamReader sr = new StreamReader(stream))
+                    return sr.ReadToEnd();
             }
             catch (Exception e)
             {
@@ -304,12 +309,15 @@ namespace Lanvato.Core.Utils
         {
             try
             {
-                Stream stream = Assembly.GetEntryAssembly().GetManifestResourceStream(src);
-                if (stream == null)
-                    return new FileResponse(FileErrorCode.NotExist, null);
+                byte[] bytes;
+                using (Stream stream = Assembly.GetEntryAssembly().GetManifestResourceStream(src))
+                {
+                    if (stream == null)
+                        return new FileResponse(FileErrorCode.NotExist, null);
 
-                byte[] bytes = new byte[stream.Length];
-                stream.Read(bytes, 0, bytes.Length);
+                    bytes = new byte[stream.Length];
+                    stream.Read(bytes, 0, bytes.Length);
+                }
 
                 return Write(dst, bytes);
             }
@@ -721,19 +729,20 @@ namespace Lanvato.Core.Utils
             {
                 return false;
             }
-            // Checks that the folder can be moved by renaming it to a random sibling and back. It
-            // returns true even if every attempt failed, and a null random name causes every
-            // attempt to fail.
+            // Checks that the folder can be moved by renaming it to a random sibling and back. A
+            // retry after a failed rename back only moves it back. It returns false if every
+            // attempt failed, and a null random name causes every attempt to fail.
             string random = GetRandomFilePath(Path.GetDirectoryName(unzipPath));
 
             for (int i = 0; i < MAX_TEST; i++)
             {
                 try
                 {
-                    Directory.Move(unzipPath, random);
+                    if (!IsDir(random))
+                        Directory.Move(unzipPath, random);
                     Directory.Move(random, unzipPath);
                     WindowsSystemHelper.Sleep(MAX_TEST);
-                    break;
+                    return true;
                 }
                 catch (Exception)
                 {
@@ -742,7 +751,7 @@ namespace Lanvato.Core.Utils
                 }
             }
 
-            return true;
+            return false;
         }
 
         static public FileResponse CopyFile(string srcPath, string dstPath, bool overwrite = false)
@@ -961,10 +970,8 @@ namespace Lanvato.Core.Utils
                 }
                 foreach (var dir in srcDirs)
                 {
-                    // A non-recursive Delete throws on a non-empty folder. The outer catch then
-                    // turns that into an Exception result, with the earlier changes already
-                    // applied.
-                    System.IO.Directory.Delete(Path.Combine(dst, dir));
+                    // Folders only in dst are deleted with their contents.
+                    System.IO.Directory.Delete(Path.Combine(dst, dir), true);
                 }
 
                 return new FileResponse(FileErrorCode.OK, null);

@@ -17,6 +17,7 @@ namespace SeasideResearch.LibCurlNet
         CURLE_URL_MALFORMAT = 3,
         CURLE_COULDNT_RESOLVE_HOST = 6,
         CURLE_COULDNT_CONNECT = 7,
+        CURLE_HTTP_RETURNED_ERROR = 22,
         CURLE_READ_ERROR = 26,
         CURLE_OPERATION_TIMEDOUT = 28,
         CURLE_ABORTED_BY_CALLBACK = 42,
@@ -24,7 +25,7 @@ namespace SeasideResearch.LibCurlNet
         CURLE_RECV_ERROR = 56,
     }
 
-    public enum CURLoption { CURLOPT_URL, CURLOPT_VERBOSE, CURLOPT_HTTPPOST, CURLOPT_DEBUGFUNCTION, CURLOPT_PROGRESSFUNCTION }
+    public enum CURLoption { CURLOPT_URL, CURLOPT_VERBOSE, CURLOPT_HTTPPOST, CURLOPT_DEBUGFUNCTION, CURLOPT_PROGRESSFUNCTION, CURLOPT_NOPROGRESS, CURLOPT_FAILONERROR }
 
     public enum CURLformoption { CURLFORM_COPYNAME, CURLFORM_COPYCONTENTS, CURLFORM_FILE, CURLFORM_CONTENTTYPE, CURLFORM_END }
 
@@ -91,17 +92,23 @@ namespace SeasideResearch.LibCurlNet
             return m_options.TryGetValue(option, out value) ? value as T : null;
         }
 
+        private bool IsSet(CURLoption option, bool unset)
+        {
+            object value;
+            return m_options.TryGetValue(option, out value) ? true.Equals(value) : unset;
+        }
+
         private void Debug(CURLINFOTYPE type, string msg)
         {
-            object verbose;
-            if (m_options.TryGetValue(CURLoption.CURLOPT_VERBOSE, out verbose) && true.Equals(verbose))
+            if (IsSet(CURLoption.CURLOPT_VERBOSE, false))
             {
                 Get<DebugFunction>(CURLoption.CURLOPT_DEBUGFUNCTION)?.Invoke(type, msg, null);
             }
         }
 
         /// <summary>
-        /// Posts the form; an HTTP error status is still CURLE_OK, as in libcurl without FAILONERROR.
+        /// Posts the form. As in libcurl, an HTTP error status is CURLE_OK unless FAILONERROR is set,
+        /// and the progress function is called only once NOPROGRESS is set to false.
         /// </summary>
         public CURLcode Perform()
         {
@@ -111,7 +118,7 @@ namespace SeasideResearch.LibCurlNet
                 return CURLcode.CURLE_URL_MALFORMAT;
             }
             var form = Get<MultiPartForm>(CURLoption.CURLOPT_HTTPPOST) ?? new MultiPartForm();
-            var progress = Get<ProgressFunction>(CURLoption.CURLOPT_PROGRESSFUNCTION);
+            var progress = IsSet(CURLoption.CURLOPT_NOPROGRESS, true) ? null : Get<ProgressFunction>(CURLoption.CURLOPT_PROGRESSFUNCTION);
             var boundary = "------------------------" + Guid.NewGuid().ToString("N");
             var parts = new List<byte[]>();
             var files = new List<string>();
@@ -198,13 +205,15 @@ namespace SeasideResearch.LibCurlNet
                 {
                     response = (HttpWebResponse)e.Response;
                 }
+                var status = (int)response.StatusCode;
                 using (response)
                 using (var reader = new StreamReader(response.GetResponseStream()))
                 {
-                    Debug(CURLINFOTYPE.CURLINFO_HEADER_IN, "HTTP " + (int)response.StatusCode);
+                    Debug(CURLINFOTYPE.CURLINFO_HEADER_IN, "HTTP " + status);
                     Debug(CURLINFOTYPE.CURLINFO_DATA_IN, reader.ReadToEnd());
                 }
-                return CURLcode.CURLE_OK;
+                return status >= 400 && IsSet(CURLoption.CURLOPT_FAILONERROR, false)
+                    ? CURLcode.CURLE_HTTP_RETURNED_ERROR : CURLcode.CURLE_OK;
             }
             catch (OperationCanceledException)
             {

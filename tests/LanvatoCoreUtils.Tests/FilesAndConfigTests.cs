@@ -110,6 +110,7 @@ namespace LanvatoCoreUtils.Tests
             File.WriteAllText(Path.Combine(dst, "old.txt"), "target");
             File.WriteAllText(Path.Combine(dst, "new.txt"), "target");
             File.WriteAllText(Path.Combine(dst, "gone.txt"), "x");
+            File.WriteAllText(Path.Combine(dst, "extra", "e.txt"), "e");
             File.SetLastWriteTime(Path.Combine(dst, "old.txt"), DateTime.Now.AddHours(-1));
             File.SetLastWriteTime(Path.Combine(dst, "new.txt"), DateTime.Now.AddHours(1));
 
@@ -120,6 +121,18 @@ namespace LanvatoCoreUtils.Tests
             Assert.False(File.Exists(Path.Combine(dst, "gone.txt")));
             Assert.False(Directory.Exists(Path.Combine(dst, "extra")));
             Assert.True(File.Exists(Path.Combine(dst, "keep", "k.txt")));
+        }
+
+        [Fact]
+        public void ValidatePermissions_MovesTheFolderAndBack()
+        {
+            var dir = m_fx.NewDir("perm");
+            File.WriteAllText(Path.Combine(dir, "a.txt"), "a");
+            Assert.True(FileHandler.ValidatePermissions(dir));
+            Assert.True(File.Exists(Path.Combine(dir, "a.txt")));
+
+            // The root cannot be renamed to a sibling, so every attempt fails.
+            Assert.False(FileHandler.ValidatePermissions(Path.GetPathRoot(dir)));
         }
 
         [Fact]

@@ -41,7 +41,9 @@ namespace LanvatoCoreUtils.Tests
             Assert.True(ProcessManager.Instance.HasLaunchGameProcess());
             Assert.True(exited.Wait(5000));
             Assert.False(ProcessManager.Instance.HasLaunchGameProcess());
-            Assert.Null(Executer.Run("/no/such/program", "", null, ProcessType.Normal));
+            // A process that failed to start is swept too.
+            Assert.Null(Executer.Run("/no/such/program", "", null, ProcessType.GameProcess));
+            Assert.False(ProcessManager.Instance.HasLaunchGameProcess());
         }
 
         [Fact]
@@ -49,6 +51,14 @@ namespace LanvatoCoreUtils.Tests
         {
             Assert.Equal("hello\n", ProcessManager.RunProcessWithOutPut("/bin/echo", "hello"));
             Assert.Contains("from cmd", ProcessManager.RunCMDProcessWithOutPut("echo from cmd"));
+
+            // Much output on stderr does not block the command.
+            string output = null;
+            var run = new Thread(() => output = ProcessManager.RunCMDProcessWithOutPut("yes e | head -c 200000 >&2; echo out")) { IsBackground = true };
+            run.Start();
+            Assert.True(run.Join(20000));
+            Assert.Contains("out", output);
+            Assert.True(output.Length > 200000);
         }
 
         [Fact]
@@ -87,6 +97,22 @@ namespace LanvatoCoreUtils.Tests
         }
 
         [Fact]
+        public void UnZipAsync_ReportsFromTheArchiverExit()
+        {
+            var src = MakeTree("unzipasync");
+            var archive = Path.Combine(Path.GetDirectoryName(src), "data.7z");
+            Assert.Equal(0, new SevenZipHelper().ZipSync(src, archive));
+            var target = Path.Combine(Path.GetDirectoryName(src), "out");
+            var done = new ManualResetEventSlim();
+            int code = -99, thread = 0;
+            Assert.Equal(0, new SevenZipHelper().UnZipAsync(archive, target, ZipType.SevenZ, (p, c) => { code = c; thread = Thread.CurrentThread.ManagedThreadId; done.Set(); }));
+            Assert.True(done.Wait(20000));
+            Assert.Equal(0, code);
+            Assert.NotEqual(Thread.CurrentThread.ManagedThreadId, thread);
+            Assert.Equal("beta", File.ReadAllText(Path.Combine(target, "data", "sub", "b.txt")));
+        }
+
+        [Fact]
         public void TarGz_RoundTrips()
         {
             var src = MakeTree("targz");
@@ -105,7 +131,10 @@ namespace LanvatoCoreUtils.Tests
             var helper = new SevenZipHelper();
             Assert.Equal((int)SevenZipErrorCode.FileNotExist, helper.UnZipSync(Path.Combine(m_fx.Temp, "none.7z")));
             Assert.Contains("-3", helper.ErrorMsg);
-            Assert.Equal(2, new SevenZipHelper().UnZipSync(MakeTree("bad") + "/a.txt", Path.Combine(m_fx.Temp, "bad-out")));
+            // A failed run keeps the archive even when asked to delete it.
+            var bad = MakeTree("bad") + "/a.txt";
+            Assert.Equal(2, new SevenZipHelper().UnZipSync(bad, Path.Combine(m_fx.Temp, "bad-out"), ZipType.SevenZ, needDelete: true));
+            Assert.True(File.Exists(bad));
         }
 
         [Fact]

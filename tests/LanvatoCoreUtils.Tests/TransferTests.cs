@@ -76,6 +76,12 @@ namespace LanvatoCoreUtils.Tests
             Assert.True(done.Wait(10000));
             Assert.Equal(UpDownCode.OK, code);
             Assert.True(download.Success);
+
+            // A failed download is Done too, once finish has run.
+            var failed = DownloadManager.Instance.DownloadAsync(m_fx.Server.Url + "/dl/none.bin", Path.Combine(m_fx.NewDir("async"), "none.bin"), null, c => code = c);
+            Assert.True(SpinWait.SpinUntil(() => failed.Done, 10000));
+            Assert.Equal(UpDownCode.HTTP_ERROR, code);
+            Assert.False(failed.Success);
         }
 
         [Fact]
@@ -124,6 +130,14 @@ namespace LanvatoCoreUtils.Tests
 
             Assert.Equal(UpDownCode.FILE_ERROR, UploadManager.Instance.UploadSync(m_fx.Server.Url + "/upload", file + ".none").ErrorCode);
             Assert.Equal(7, UploadManager.Instance.UploadSync("http://127.0.0.1:1/upload", file).ErrorCode);
+
+            // A server that cannot store the post answers 500, and the upload fails.
+            var root = m_fx.NewDir("full");
+            File.WriteAllText(Path.Combine(root, "_posts"), "");
+            var full = new LauncherServer.LauncherServer(root);
+            full.Start();
+            Assert.Equal(22, UploadManager.Instance.UploadSync(full.Url + "/upload", file).ErrorCode);
+            full.Stop();
         }
 
         [Fact]

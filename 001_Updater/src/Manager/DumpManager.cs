@@ -224,7 +224,7 @@ namespace Updater.Manager
                 // Any interop failure here, such as a missing library or entry point, is only
                 // logged; the text files written above remain.
                 DumpStack(StringHelper.StoCA(dumpDirPath), StringHelper.StoCA(messageSampleName));
-                DumpFile(StringHelper.StoCA(dumpDirPath), StringHelper.StoCA(messageSampleName), 0);
+                DumpFile(StringHelper.StoCA(dumpDirPath), StringHelper.StoCA(messageSampleName), errorType);
             }
             catch (Exception e)
             {

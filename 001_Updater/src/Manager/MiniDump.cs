@@ -36,7 +36,7 @@ namespace Updater.Manager
         {
             try
             {
-                FileStream fileStream = new FileStream(dmpPath, FileMode.OpenOrCreate, FileAccess.ReadWrite);
+                FileStream fileStream = new FileStream(dmpPath, FileMode.Create, FileAccess.ReadWrite);
                 Process proc = Process.GetCurrentProcess();
                 MiniDumpExceptionInformation exceptionPointers = new MiniDumpExceptionInformation();
                 exceptionPointers.ThreadId = GetCurrentThreadId();

@@ -195,10 +195,13 @@ namespace Updater.Manager
                     continue;
                 }
 
-                proc.WaitForExit(MAX_INSTALL_MS);
-                if (proc.HasExited && GetCurrentVersion() == lastMajorVersion)
+                using (proc)
                 {
-                    break;
+                    proc.WaitForExit(MAX_INSTALL_MS);
+                    if (proc.HasExited && GetCurrentVersion() == lastMajorVersion)
+                    {
+                        break;
+                    }
                 }
 
                 UrgentLog.Error(String.Format("InstallProduct failed, installer: {0}: retry {1}", installer, tryCount), "InstallProduct");
@@ -222,7 +225,13 @@ namespace Updater.Manager
                 {
                     if (p.Id != curProc.Id)
                     {
-                        p.Kill();
+                        // One that cannot be killed does not stop the rest.
+                        try
+                        {
+                            p.Kill();
+                        }
+                        catch (Exception)
+                        {}
                     }
                 }
             }
@@ -535,6 +544,9 @@ namespace Updater.Manager
                     ResponseWriter = delegate (Stream stream) {
                         var responseBuider = new StringBuilder();
                         var buffer = new byte[1024 * 4];
+                        // The decoder keeps a double-byte character split between two reads.
+                        var decoder = Encoding.GetEncoding("gb2312").GetDecoder();
+                        var chars = new char[buffer.Length + 1];
                         while (true)
                         {
                             int readBytes = stream.Read(buffer, 0, buffer.Length);
@@ -543,7 +555,7 @@ namespace Updater.Manager
                                 break;
                             }
 
-                            responseBuider.Append(Encoding.GetEncoding("gb2312").GetString(buffer, 0, readBytes));
+                            responseBuider.Append(chars, 0, decoder.GetChars(buffer, 0, readBytes, chars, 0));
                         }
 
                         notice = responseBuider.ToString();

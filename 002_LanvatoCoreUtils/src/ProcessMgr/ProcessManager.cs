@@ -44,8 +44,15 @@ namespace Lanvato.Core.Utils.ProcessMgr
                 var processes = Process.GetProcessesByName(name);
                 foreach (var process in processes)
                 {
-                    // If one Kill throws, the rest of the matching processes are skipped.
-                    process.Kill();
+                    // A process that cannot be killed is logged and the rest are still killed.
+                    try
+                    {
+                        process.Kill();
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.Default.Error(ex, "KillProcessByName:" + name);
+                    }
                 }
             }
             catch (Exception ex)
@@ -81,6 +88,8 @@ namespace Lanvato.Core.Utils.ProcessMgr
                 {
                     if (IsProcessRunning(process))
                         ret.Add(process);
+                    else
+                        process.Dispose();
                 }
                 return ret;
             }
@@ -105,10 +114,10 @@ namespace Lanvato.Core.Utils.ProcessMgr
                 try
                 {
                     // Exited events are not always raised, so exited processes are also swept here
-                    // by polling.
+                    // by polling, with those never started or already closed.
                     foreach (var process in m_processList)
                     {
-                        if (process?.HasExited == true)
+                        if (!IsProcessRunning(process))
                         {
                             goExitProcessList.Add(process);
                         }
@@ -263,10 +272,11 @@ namespace Lanvato.Core.Utils.ProcessMgr
                 }
                 process.StandardInput.WriteLine(cmd);
                 process.StandardInput.AutoFlush = true;
+                // stderr is read while stdout is, so a large amount of stderr output cannot block
+                // the child; it is appended after stdout.
+                var errOut = process.StandardError.ReadToEndAsync();
                 curOut = process.StandardOutput.ReadToEnd();
-                // stderr is read only after stdout has closed; a large amount of stderr output
-                // could block the child before then.
-                curOut += process.StandardError.ReadToEnd();
+                curOut += errOut.Result;
                 process.WaitForExit();
                 process.Close();
             }

@@ -109,9 +109,7 @@ namespace Lanvato.Core.Utils.SevenZ
             }
             if (finishEvent != null)
                 FinishEvent += finishEvent;
-            // This passes sync as true, so the call blocks and OnExited is never hooked; the
-            // callback runs from inside this call.
-            return UnZip(zipFile, tarDir, true, needDelete, zipType);
+            return UnZip(zipFile, tarDir, false, needDelete, zipType);
         }
 
         /// <summary>
@@ -160,13 +158,14 @@ namespace Lanvato.Core.Utils.SevenZ
             m_args += "\" -y -aoa -o\"" + tarDir;
             m_args += "\"";
 
-            // Deletion is tied to FinishEvent, so the archive is removed whatever exit code the
-            // run returns.
+            // Deletion is tied to FinishEvent, so the archive is removed only after a run that
+            // returns 0.
             if (needDelete)
             {
                 FinishEvent += (ss, ee) =>
                 {
-                    FileHandler.Delete(zipFile);
+                    if (ee == 0)
+                        FileHandler.Delete(zipFile);
                 };
             }
             try
@@ -621,7 +620,8 @@ namespace Lanvato.Core.Utils.SevenZ
             FinishEvent?.Invoke(process, ErrorCode);
             // Handlers are cleared after they fire so they cannot run twice.
             FinishEvent = null;
-            m_process?.Dispose();
+            // The sender is disposed, since Cancel has already cleared m_process.
+            process?.Dispose();
             m_process = null;
             m_isWorking = false;
         }

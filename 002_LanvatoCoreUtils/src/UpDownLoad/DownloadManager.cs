@@ -32,6 +32,7 @@ namespace Lanvato.Core.Utils.UpDownLoad
             });
 
             resetEvent.WaitOne();
+            resetEvent.Dispose();
             _downloadList.Remove(fileDown);
             // MD5 is checked only after a successful transfer and only when a hash is given; a
             // mismatch turns OK into MD5_ERROR.
@@ -81,11 +82,11 @@ namespace Lanvato.Core.Utils.UpDownLoad
                 }
 
                 // Success is set before finish runs, but Done only afterwards, so a poller seeing
-                // Done knows the callback has finished.
+                // Done knows the callback has finished, whatever the code.
                 fileDown.Success = code == UpDownCode.OK;
                 fileDown.Finish?.Invoke(code);
                 fileDown.Finish = null;
-                fileDown.Done = code == UpDownCode.OK;
+                fileDown.Done = true;
             });
 
             return fileDown;
@@ -204,12 +205,16 @@ namespace Lanvato.Core.Utils.UpDownLoad
         /// </summary>
         public void CancelAllDownlods()
         {
-            for (int i = _downloadList.Count - 1; i >= 0; --i)
+            // Held for the whole walk, so a finishing download cannot remove itself midway.
+            lock (_downloadList.SyncRoot)
             {
-                ((FileDownload)_downloadList[i])?.Cancel();
-            }
+                for (int i = _downloadList.Count - 1; i >= 0; --i)
+                {
+                    ((FileDownload)_downloadList[i])?.Cancel();
+                }
 
-            _downloadList.Clear();
+                _downloadList.Clear();
+            }
         }
     }
 }

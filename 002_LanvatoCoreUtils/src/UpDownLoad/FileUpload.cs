@@ -34,6 +34,11 @@ namespace Lanvato.Core.Utils.UpDownLoad
         //POST 表单数据
         private Dictionary<string, string> m_postData;
 
+        // libcurl's global state is shared by every upload: the first to start inits it, the
+        // last to end cleans it up.
+        private static readonly object s_curlLock = new object();
+        private static int s_curlUsers;
+
 
         #region 构造
 
@@ -118,8 +123,12 @@ namespace Lanvato.Core.Utils.UpDownLoad
         private void LuanchUpload(string address)
         {
             ErrorCode = 0;
-            // Global init and cleanup run for each upload, and each is paired in finally.
-            Curl.GlobalInit((int)CURLinitFlag.CURL_GLOBAL_ALL);
+            // Global init and cleanup are counted across uploads, and each is paired in finally.
+            lock (s_curlLock)
+            {
+                if (s_curlUsers++ == 0)
+                    Curl.GlobalInit((int)CURLinitFlag.CURL_GLOBAL_ALL);
+            }
             var easy = new Easy();
             try
             {
@@ -149,6 +158,8 @@ namespace Lanvato.Core.Utils.UpDownLoad
                 easy.SetOpt(CURLoption.CURLOPT_DEBUGFUNCTION, DebugF);
                 easy.SetOpt(CURLoption.CURLOPT_VERBOSE, true);
                 easy.SetOpt(CURLoption.CURLOPT_URL, address);
+                // An HTTP error status fails the transfer instead of counting as CURLE_OK.
+                easy.SetOpt(CURLoption.CURLOPT_FAILONERROR, true);
 
                 //表单
                 easy.SetOpt(CURLoption.CURLOPT_HTTPPOST, form);
@@ -158,6 +169,8 @@ namespace Lanvato.Core.Utils.UpDownLoad
                 // The delegate must stay alive while Perform runs, because native code calls back
                 // through it.
                 easy.SetOpt(CURLoption.CURLOPT_PROGRESSFUNCTION, ProgressF);
+                // libcurl calls the progress function only once NOPROGRESS is cleared.
+                easy.SetOpt(CURLoption.CURLOPT_NOPROGRESS, false);
 
                 // 上传
                 var code = easy.Perform();
@@ -189,7 +202,11 @@ namespace Lanvato.Core.Utils.UpDownLoad
                 // Always runs, so the handle and the global state are released on both success and
                 // error.
                 easy.Cleanup();
-                Curl.GlobalCleanup();
+                lock (s_curlLock)
+                {
+                    if (--s_curlUsers == 0)
+                        Curl.GlobalCleanup();
+                }
             }
         }
 

@@ -36,6 +36,7 @@ namespace Lanvato.Core.Utils.UpDownLoad
             });
 
             resetEvent.WaitOne();
+            resetEvent.Dispose();
             // Removal happens before logging so the active count drops as soon as the upload
             // returns.
             _uploadList.Remove(fileUpload);
@@ -80,16 +81,18 @@ namespace Lanvato.Core.Utils.UpDownLoad
         /// </summary>
         public void CancelAllUploads()
         {
-            // Walks backwards because cancelled uploads may remove themselves from the list while
-            // it is iterated.
-            for (int i = _uploadList.Count - 1; i >= 0; --i)
+            // Held for the whole walk, so an upload that finishes cannot remove itself midway.
+            lock (_uploadList.SyncRoot)
             {
-                ((FileUpload)_uploadList[i])?.Cancel();
-            }
+                for (int i = _uploadList.Count - 1; i >= 0; --i)
+                {
+                    ((FileUpload)_uploadList[i])?.Cancel();
+                }
 
-            // Clears entries even if their tasks are still running; their later Remove calls then
-            // find nothing.
-            _uploadList.Clear();
+                // Clears entries even if their tasks are still running; their later Remove calls
+                // then find nothing.
+                _uploadList.Clear();
+            }
         }
     }
 }

@@ -205,7 +205,7 @@ namespace Updater.Manager.Log
         }
 
         /// <summary>
-        /// Completes the asynchronous request so the response is collected. The response body is
+        /// Completes the asynchronous request and closes the response. The response body is
         /// ignored.
         /// </summary>
         private static void FinishWebRequest(IAsyncResult result)
@@ -213,7 +213,7 @@ namespace Updater.Manager.Log
             try
             {
                 var webRequest = result.AsyncState as System.Net.HttpWebRequest;
-                webRequest.EndGetResponse(result);
+                webRequest.EndGetResponse(result).Close();
             }
             catch (Exception ex)
             {
@@ -275,6 +275,7 @@ namespace Updater.Manager.Log
                 if (response?.StatusCode != System.Net.HttpStatusCode.OK)
                 {
                     Logger.Default.Error($"UrgentLog Post Exception, url is {url}: code:{response?.StatusCode}");
+                    response?.Close();
                     return null;
                 }
 
@@ -329,7 +330,7 @@ namespace Updater.Manager.Log
 
         public static void Fatal(string message, string header)
         {
-            Logger.Default.Error(message);
+            Logger.Default.Fatal(message);
             SendUrgentLog(header, "Fatal", message);
         }
     }

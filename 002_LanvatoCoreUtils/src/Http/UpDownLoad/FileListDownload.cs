@@ -49,7 +49,7 @@ namespace Lanvato.Core.Utils.Http.UpDownLoad
         /// </summary>
         public List<string> GetLeftDownloads()
         {
-            return FileDownloadDict.Where(x => !x.Value.Done).Select(x => x.Key).ToList();
+            return FileDownloadDict.Where(x => !x.Value.Success).Select(x => x.Key).ToList();
         }
 
         public void SetException(string url)
