@@ -946,20 +946,20 @@ namespace Lanvato.Core.Utils
 
                 // This starts as the list of names in dst. Any name also found in src is removed
                 // below, so what is left are files only in dst, and those are deleted.
-                var srcFiles = dstInfo.GetFiles().Select(x => x.Name).ToList();
+                var extraFiles = dstInfo.GetFiles().Select(x => x.Name).ToList();
                 foreach (var file in srcInfo.GetFiles())
                 {
-                    srcFiles.Remove(file.Name);
+                    extraFiles.Remove(file.Name);
                 }
-                foreach (var file in srcFiles)
+                foreach (var file in extraFiles)
                 {
                     File.Delete(Path.Combine(dst, file));
                 }
 
-                var srcDirs = dstInfo.GetDirectories().Select(x => x.Name).ToList();
+                var extraDirs = dstInfo.GetDirectories().Select(x => x.Name).ToList();
                 foreach (DirectoryInfo subDir in srcInfo.GetDirectories())
                 {
-                    srcDirs.Remove(subDir.Name);
+                    extraDirs.Remove(subDir.Name);
                     // Recursion returns on the first failing subfolder, so later subfolders and
                     // the deletion of extras are skipped.
                     var res = SyncDir(Path.Combine(src, subDir.Name), Path.Combine(dst, subDir.Name));
@@ -968,7 +968,7 @@ namespace Lanvato.Core.Utils
                         return res;
                     }
                 }
-                foreach (var dir in srcDirs)
+                foreach (var dir in extraDirs)
                 {
                     // Folders only in dst are deleted with their contents.
                     System.IO.Directory.Delete(Path.Combine(dst, dir), true);
@@ -1256,8 +1256,8 @@ namespace Lanvato.Core.Utils
             {
                 // The root must match a DriveInfo name such as "C:\" exactly apart from case.
                 // Relative paths and UNC roots fall through and return 0.
-                var di = Path.GetPathRoot(filename);
-                if (string.IsNullOrEmpty(di))
+                var root = Path.GetPathRoot(filename);
+                if (string.IsNullOrEmpty(root))
                 {
                     Logger.Default.Error("Path.GetPathRoot failed: {0}", filename);
                     return 0;
@@ -1265,7 +1265,7 @@ namespace Lanvato.Core.Utils
                 var drives = DriveInfo.GetDrives();
                 for(int i = 0; i < drives.Length; i++)
                 {
-                    if (String.Equals(di, drives[i].Name, StringComparison.OrdinalIgnoreCase))
+                    if (String.Equals(root, drives[i].Name, StringComparison.OrdinalIgnoreCase))
                     {
                         return drives[i].AvailableFreeSpace;
                     }
@@ -1437,7 +1437,7 @@ namespace Lanvato.Core.Utils
         {
             // Integer math runs first: bytes*100/1024/1024 truncates, then dividing by 100f keeps
             // two decimals. Example: 1,572,864 bytes gives 157286400/1024/1024 = 150, so 1.5 MB.
-            float size = (((bytes * 100) / 1024) / 1024) / (float)100;
+            float size = (((bytes * 100) / 1024) / 1024) / 100f;
             // A nonzero size under 0.01 MB reports as 0.01 so it never shows as zero. A negative
             // byte count, such as the -1 from GetFileSize, stays negative.
             if(size < 0.01 && bytes > 0){

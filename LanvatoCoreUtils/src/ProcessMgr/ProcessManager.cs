@@ -110,7 +110,7 @@ namespace Lanvato.Core.Utils.ProcessMgr
         {
             lock (m_processList)
             {
-                var goExitProcessList = new List<CustomProcess>();
+                var exitedProcessList = new List<CustomProcess>();
                 try
                 {
                     // Exited events are not always raised, so exited processes are also swept here
@@ -119,7 +119,7 @@ namespace Lanvato.Core.Utils.ProcessMgr
                     {
                         if (!IsProcessRunning(process))
                         {
-                            goExitProcessList.Add(process);
+                            exitedProcessList.Add(process);
                         }
                     }
                 }
@@ -127,10 +127,10 @@ namespace Lanvato.Core.Utils.ProcessMgr
                 {
                     Logger.Default.Error(e, "ClearProcess");
                 }
-                foreach (var cpro in goExitProcessList)
+                foreach (var process in exitedProcessList)
                 {
-                    cpro.Exited -= OnProcessExit;
-                    m_processList.Remove(cpro);
+                    process.Exited -= OnProcessExit;
+                    m_processList.Remove(process);
                 }
             }
         }// ClearProcess end
@@ -193,8 +193,7 @@ namespace Lanvato.Core.Utils.ProcessMgr
         /// <returns></returns>
         public CustomProcess CreateProcess(string cmd, string args, ProcessType type, string workingDir = null, bool createNoWindow = true)
         {
-            CustomProcess process = null;
-            process = new CustomProcess();
+            var process = new CustomProcess();
             process.StartInfo.FileName = cmd;
             process.StartInfo.Arguments = args;
             process.StartInfo.UseShellExecute = false;
@@ -299,8 +298,7 @@ namespace Lanvato.Core.Utils.ProcessMgr
         {
             // FileName and Arguments are left unset; the caller must supply them, for example
             // through SetArguments, before Start.
-            CustomProcess process = null;
-            process = new CustomProcess();
+            var process = new CustomProcess();
             process.Type = type;
             process.StartInfo.UseShellExecute = false;
             process.StartInfo.RedirectStandardOutput = false;

@@ -33,7 +33,7 @@ namespace Lanvato.Core.Utils.SevenZ
         /// Wrapped in quotes so that a work directory containing spaces stays a single token in log
         /// text; a process FileName takes SevenFile itself.
         /// </summary>
-        private static string Seven7Path => "\"" + SevenFile + "\"";
+        private static string QuotedSevenFile => "\"" + SevenFile + "\"";
 
         private CustomProcess m_process;
         private string m_args = string.Empty;
@@ -184,7 +184,7 @@ namespace Lanvato.Core.Utils.SevenZ
                     ErrorCode = m_process.ExitCode;
                     if (ErrorCode != 0)
                     {
-                        Logger.Default.Fatal($"[7z] UnZip ExitCode:{ErrorCode} with zippath:{Seven7Path} args:{m_args} sysinfo:{FileHandler.GetFileSysDes(m_sysPath)}");
+                        Logger.Default.Fatal($"[7z] UnZip ExitCode:{ErrorCode} with zippath:{QuotedSevenFile} args:{m_args} sysinfo:{FileHandler.GetFileSysDes(m_sysPath)}");
                     }
                     // Short pause after exit before the callback runs and the process is disposed.
                     WindowsSystemHelper.Sleep(100);
@@ -200,7 +200,7 @@ namespace Lanvato.Core.Utils.SevenZ
             }
             catch (Exception ex)
             {
-                Logger.Default.Fatal(ex, "[7z] UnZip Error with zippath:" + Seven7Path + " args:" + m_args);
+                Logger.Default.Fatal(ex, "[7z] UnZip Error with zippath:" + QuotedSevenFile + " args:" + m_args);
                 m_isWorking = false;
                 // Any failure to start is reported as this single code, with the cause kept in
                 // Exception.
@@ -356,7 +356,7 @@ namespace Lanvato.Core.Utils.SevenZ
                     // caller unchanged.
                     if (ErrorCode != 0 && ErrorCode != 1)
                     {
-                        Logger.Default.Fatal($"[7z] Zip ExitCode:{ErrorCode} with zippath:{Seven7Path} args:{m_args} sysinfo:{FileHandler.GetFileSysDes(m_sysPath)}");
+                        Logger.Default.Fatal($"[7z] Zip ExitCode:{ErrorCode} with zippath:{QuotedSevenFile} args:{m_args} sysinfo:{FileHandler.GetFileSysDes(m_sysPath)}");
                     }
                     FinishEvent?.Invoke(m_process, ErrorCode);
                     FinishEvent = null;
@@ -370,7 +370,7 @@ namespace Lanvato.Core.Utils.SevenZ
             }
             catch (Exception ex)
             {
-                Logger.Default.Fatal(ex, "[7z] Zip Exception with zippath:" + Seven7Path + " args:" + m_args + " sysinfo:" + FileHandler.GetFileSysDes(m_sysPath));
+                Logger.Default.Fatal(ex, "[7z] Zip Exception with zippath:" + QuotedSevenFile + " args:" + m_args + " sysinfo:" + FileHandler.GetFileSysDes(m_sysPath));
                 m_isWorking = false;
                 ErrorCode = (int)SevenZipErrorCode.DolnotAdmin;
                 Exception = ex;
@@ -430,25 +430,25 @@ namespace Lanvato.Core.Utils.SevenZ
                     {
                         // needDelete is true so the intermediate tar is removed once it has been
                         // extracted.
-                        var retu = UnZip(tarFiles[0], tarDir, true, true, ZipType.Tar);//unzip tar to targetfile
+                        var result = UnZip(tarFiles[0], tarDir, true, true, ZipType.Tar);//unzip tar to targetfile
                         FileHandler.Delete(tempDir);//remove temp
 
-                        return retu;
+                        return result;
                     }
                     else
                     {
                         Logger.Default.Error(
                             $"[7z] UnZip TarGZ Error zipFile:{zipFile} tempDir{tempDir} tarFiles.cout{tarFiles.Count}");
                         FileHandler.Delete(tempDir);//remove temp
-                        // -1 is outside the archiver's own codes and marks a failure in the
+                        // Unkown (-1) is outside the archiver's own codes and marks a failure in the
                         // two-stage flow.
-                        return -1;
+                        return (int)SevenZipErrorCode.Unkown;
                     }
                 }
                 else
                 {
                     FileHandler.Delete(tempDir);//remove temp
-                    return -1;
+                    return (int)SevenZipErrorCode.Unkown;
                 }
             }
 
@@ -502,7 +502,7 @@ namespace Lanvato.Core.Utils.SevenZ
             }
             catch (Exception ex)
             {
-                Logger.Default.Fatal(ex, "[7z] ListZipFile Exception with zippath:" + Seven7Path + " args:" + args);
+                Logger.Default.Fatal(ex, "[7z] ListZipFile Exception with zippath:" + QuotedSevenFile + " args:" + args);
                 return null;
             }
         }
@@ -511,7 +511,7 @@ namespace Lanvato.Core.Utils.SevenZ
         /// Returns the source files whose paths relative to sourceDir do not appear in the listing.
         /// A null listing gives a single placeholder entry, so the result counts as a failure.
         /// </summary>
-        private static List<string> ChecNotZipkFiles(List<string> sourceFiles, string sourceDir, string targetFileName)
+        private static List<string> CheckNotZipFiles(List<string> sourceFiles, string sourceDir, string targetFileName)
         {
             // A trailing separator is added so that stripping the prefix leaves relative names,
             // e.g. C:\d\x.txt becomes x.txt.
@@ -544,14 +544,14 @@ namespace Lanvato.Core.Utils.SevenZ
             var sp = new SevenZipHelper();
             if (sync)
             {
-                var retu = sp.Zip(sourceName, tempName, true, ZipType.Tar);//zip tar to temp
-                if (retu == 0)
+                var result = sp.Zip(sourceName, tempName, true, ZipType.Tar);//zip tar to temp
+                if (result == 0)
                 {
                     // Runs on this instance, which the tar stage left idle.
-                    retu = Zip(tempName, targetName, true, ZipType.GZ);///zip gz
+                    result = Zip(tempName, targetName, true, ZipType.GZ);///zip gz
                 }
                 FileHandler.Delete(tempName);//remove temp
-                return retu;
+                return result;
             }
             sp.FinishEvent += (s, code) =>
             {
@@ -590,7 +590,7 @@ namespace Lanvato.Core.Utils.SevenZ
             {
                 ErrorCode = (int)SevenZipErrorCode.Unkown;
                 Exception = ex;
-                Logger.Default.Fatal(ex, $"[7z] Zip OnExited Error with code:{ErrorCode} zippath:{Seven7Path} args:{m_args}");
+                Logger.Default.Fatal(ex, $"[7z] Zip OnExited Error with code:{ErrorCode} zippath:{QuotedSevenFile} args:{m_args}");
             }
 
             // Cancel overrides any exit code, and the result still goes on to FinishEvent.
@@ -601,7 +601,7 @@ namespace Lanvato.Core.Utils.SevenZ
             }
             else if (ErrorCode != 0)
             {
-                Logger.Default.Fatal($"[7z] Zip Exited Error with code:{ErrorCode} zippath:{Seven7Path} args:{m_args} sysinfo:{FileHandler.GetFileSysDes(m_sysPath)}");
+                Logger.Default.Fatal($"[7z] Zip Exited Error with code:{ErrorCode} zippath:{QuotedSevenFile} args:{m_args} sysinfo:{FileHandler.GetFileSysDes(m_sysPath)}");
             }
             else
             {
@@ -609,11 +609,11 @@ namespace Lanvato.Core.Utils.SevenZ
                 // m_sourceFiles.
                 if (m_sourceFiles != null && m_sourceFiles.Count > 0)
                 {
-                    var noZipFiles = ChecNotZipkFiles(m_sourceFiles, m_sourceDir, m_targetFileName);
+                    var noZipFiles = CheckNotZipFiles(m_sourceFiles, m_sourceDir, m_targetFileName);
                     if (noZipFiles.Count > 0)
                     {
                         ErrorCode = (int)SevenZipErrorCode.ZipNotAllFile;
-                        Logger.Default.Fatal($"[7z] Zip Exited NotZipFiles with code:{ErrorCode} zippath:{Seven7Path} args:{m_args} NotZipFiles:{string.Join(";", noZipFiles)}");
+                        Logger.Default.Fatal($"[7z] Zip Exited NotZipFiles with code:{ErrorCode} zippath:{QuotedSevenFile} args:{m_args} NotZipFiles:{string.Join(";", noZipFiles)}");
                     }
                 }
             }

@@ -42,7 +42,7 @@ namespace Lanvato.Core.Utils.UpDownLoad
                 code = fileDown.ErrorCode;
             }
 
-            if (code != 0 && code != UpDownCode.CANCEL)
+            if (code != UpDownCode.OK && code != UpDownCode.CANCEL)
             {
                 Logger.Default.Error("[DownloadSync]: 下载失败：source:{0} destination:{1} code:{2}", source, destination, code);
             }
@@ -76,7 +76,7 @@ namespace Lanvato.Core.Utils.UpDownLoad
                     code = fileDown.ErrorCode;
                 }
 
-                if (code != 0 && code != UpDownCode.CANCEL)
+                if (code != UpDownCode.OK && code != UpDownCode.CANCEL)
                 {
                     Logger.Default.Error("[DownloadAsync]: 下载失败：source:{0} destination:{1} code:{2}", source, destination, code);
                 }

@@ -52,15 +52,15 @@ namespace Lanvato.Core.Utils.UpDownLoad
         /// </summary>
         /// <param name="address">url地址,必须包含http://</param>
         /// <param name="sourceFile">赋值</param>
-        /// <param name="proecess">赋值</param>
+        /// <param name="progress">赋值</param>
         /// <param name="postData">Post表单数据，可为null</param>
-        public FileUpload(string address, string sourceFile, Dictionary<string, string> postData, Action<long, long> proecess)
+        public FileUpload(string address, string sourceFile, Dictionary<string, string> postData, Action<long, long> progress)
         {
             m_address = address;
             m_sourceFile = sourceFile;
             m_postData = postData;
             //回调
-            Progress += proecess;
+            Progress += progress;
         }
 
         #endregion
@@ -74,7 +74,7 @@ namespace Lanvato.Core.Utils.UpDownLoad
         public int StartUpload()
         {
             // Resets the state so an object can be started again after a failure.
-            ErrorCode = 0;
+            ErrorCode = UpDownCode.OK;
             //必须先判断文件是否存在，否则下面代码会报错导致进程崩溃
             if (!FileHandler.IsFile(m_sourceFile))
             {
@@ -85,7 +85,7 @@ namespace Lanvato.Core.Utils.UpDownLoad
             try//需要try catch 否则错误会导致程序崩溃
             {
                 //启动上传
-                LuanchUpload(m_address);
+                LaunchUpload(m_address);
                 // Progress is cleared after a finished upload so callbacks no longer hold the
                 // caller's delegate.
                 GC.Collect();
@@ -120,9 +120,9 @@ namespace Lanvato.Core.Utils.UpDownLoad
         /// </summary>
         /// <param name="address">文件服务器地址.</param>
         [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
-        private void LuanchUpload(string address)
+        private void LaunchUpload(string address)
         {
-            ErrorCode = 0;
+            ErrorCode = UpDownCode.OK;
             // Global init and cleanup are counted across uploads, and each is paired in finally.
             lock (s_curlLock)
             {
@@ -177,13 +177,13 @@ namespace Lanvato.Core.Utils.UpDownLoad
                 if (code != CURLcode.CURLE_OK)
                 {
                     Logger.Default.Error(
-                        $"[FileUpload LuanchUpload] Curl easy.Perform() code:{code} address:{m_address} sourceFile:{m_sourceFile}");
+                        $"[FileUpload LaunchUpload] Curl easy.Perform() code:{code} address:{m_address} sourceFile:{m_sourceFile}");
                 }
 
                 // The raw CURLcode is stored, so a curl failure's value is positive and is shown
                 // by the generic message.
                 ErrorCode = (int)code;
-                Logger.Default.Info($"[FileUpload LuanchUpload] Curl easy.Perform() ErrorCode:{code}");
+                Logger.Default.Info($"[FileUpload LaunchUpload] Curl easy.Perform() ErrorCode:{code}");
             }
             catch (CancelException ex)
             {
@@ -195,7 +195,7 @@ namespace Lanvato.Core.Utils.UpDownLoad
             {
                 ErrorCode = UpDownCode.HTTP_ERROR;
                 Exception = ex;
-                Logger.Default.Error(ex, "[FileUpload LuanchUpload] Exception  address:" + m_address + " sourceFile:" + m_sourceFile);
+                Logger.Default.Error(ex, "[FileUpload LaunchUpload] Exception  address:" + m_address + " sourceFile:" + m_sourceFile);
             }
             finally
             {

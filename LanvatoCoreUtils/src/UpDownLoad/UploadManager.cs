@@ -41,7 +41,7 @@ namespace Lanvato.Core.Utils.UpDownLoad
             // returns.
             _uploadList.Remove(fileUpload);
             // Cancellation is expected and not logged as a failure.
-            if (code != 0 && code != UpDownCode.CANCEL)
+            if (code != UpDownCode.OK && code != UpDownCode.CANCEL)
             {
                 Logger.Default.Error("[UploadSync]: 上传失败：address:{0} sourceFile:{1} code:{2}", address, sourceFile, code);
             }
@@ -61,7 +61,7 @@ namespace Lanvato.Core.Utils.UpDownLoad
             {
                 int code = fileUpload.StartUpload();
                 _uploadList.Remove(fileUpload);
-                if (code != 0 && code != UpDownCode.CANCEL)
+                if (code != UpDownCode.OK && code != UpDownCode.CANCEL)
                 {
                     Logger.Default.Error("[UploadAsync]: 上传失败：address:{0} sourceFile:{1} code:{2}", address, sourceFile, code);
                 }

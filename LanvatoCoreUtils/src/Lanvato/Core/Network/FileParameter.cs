@@ -21,13 +21,12 @@ namespace Lanvato.Core.Network
         /// </summary>
         public static FileParameter Create(string name, byte[] data, string filename, string contentType)
         {
-            long length = data.Length;
             return new FileParameter
             {
-                Writer = new Action<Stream>(s => s.Write(data, 0, data.Length)),
+                Writer = s => s.Write(data, 0, data.Length),
                 FileName = filename,
                 ContentType = contentType,
-                ContentLength = length,
+                ContentLength = data.Length,
                 Name = name
             };
         }
