@@ -53,8 +53,8 @@ namespace Updater.Manager
             // handlers above stay registered.
             try
             {
-                var _version = Lanvato.Core.Utils.FileVersionHelper.GetVersion();
-                StartDump(Lanvato.Core.Utils.StringHelper.StoCA(_version));
+                var version = Lanvato.Core.Utils.FileVersionHelper.GetVersion();
+                StartDump(Lanvato.Core.Utils.StringHelper.StoCA(version));
                 SetUser(Lanvato.Core.Utils.StringHelper.StoCA(UpdateManager.UpdaterName),
                             Lanvato.Core.Utils.StringHelper.StoCA(UpdateManager.UpdaterName),
                             Lanvato.Core.Utils.StringHelper.StoCA(UpdateManager.UpdaterName),

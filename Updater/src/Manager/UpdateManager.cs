@@ -248,7 +248,7 @@ namespace Updater.Manager
                 var res = FileHandler.CopyDir(patch, GetInstallLocation(), true);
                 GetCurrentVersion();
 
-                if (0 == res.Code)
+                if (FileErrorCode.OK == res.Code)
                 {
                     if (PatchingVersion == CurrentVersion)
                     {
@@ -334,7 +334,7 @@ namespace Updater.Manager
                 }
             );
 
-            if (0 != result.ErrorCode)
+            if (UpDownCode.OK != result.ErrorCode)
             {
                 ErrorMessage = String.Format("下载更新包{0}出错：{1}", version, result.ErrorMsg);
                 UrgentLog.Error(String.Format("GetPatch Download ErrorCode: {0}, ErrorMsg: {1}, Exception: {2}",
@@ -483,13 +483,13 @@ namespace Updater.Manager
                                     var strPatchError = GetPatchV2();
                                     if (string.IsNullOrEmpty(strPatchError))
                                     {
-                                        DCProtocol.DoDiagnosticLog("updateV2", "Success", 0, "", "", "", "", UserId);
+                                        DCProtocol.DoDiagnosticLog(DCManager.UPDATE_V2, DCManager.UpdatePhaseV2.Success, 0, "", "", "", "", UserId);
                                         patch = patchPath;
                                         return true;
                                     }
                                     else
                                     {
-                                        DCProtocol.DoDiagnosticLog("updateV2", "Failed", 0, strPatchError, "", "", "", UserId);
+                                        DCProtocol.DoDiagnosticLog(DCManager.UPDATE_V2, DCManager.UpdatePhaseV2.Failed, 0, strPatchError, "", "", "", UserId);
                                         UrgentLog.Error(String.Format("GetPatchV2 failed: {0}, {1}, {2}", lastMinorVersion, minorInfo.url, strPatchError), "GetPatchV2");
                                         FileHandler.Delete(patchPath);
                                     }
@@ -499,7 +499,7 @@ namespace Updater.Manager
                             else
                             {
                                 var strLastError = m_updatePatchV2.LastError;
-                                DCProtocol.DoDiagnosticLog("updateV2", "Failed", 0, strLastError, "", "", "", UserId);
+                                DCProtocol.DoDiagnosticLog(DCManager.UPDATE_V2, DCManager.UpdatePhaseV2.Failed, 0, strLastError, "", "", "", UserId);
                                 UrgentLog.Error(String.Format("PatchV2.Init failed: {0}, {1}{2}", lastMinorVersion, minorInfo.url, strLastError), "");
                                 FileHandler.Delete(patchPath);
 
@@ -509,7 +509,7 @@ namespace Updater.Manager
                     catch (Exception ex)
                     {
                         UrgentLog.Error(ex, "GetPatch2");
-                        DCProtocol.DoDiagnosticLog("updateV2", "Failed", 0, "exception", "", "", "", UserId);
+                        DCProtocol.DoDiagnosticLog(DCManager.UPDATE_V2, DCManager.UpdatePhaseV2.Failed, 0, "exception", "", "", "", UserId);
                         FileHandler.Delete(patchPath);
                     }
 
@@ -542,7 +542,7 @@ namespace Updater.Manager
                 {
                     Timeout = 2000,
                     ResponseWriter = delegate (Stream stream) {
-                        var responseBuider = new StringBuilder();
+                        var responseBuilder = new StringBuilder();
                         var buffer = new byte[1024 * 4];
                         // The decoder keeps a double-byte character split between two reads.
                         var decoder = Encoding.GetEncoding("gb2312").GetDecoder();
@@ -555,10 +555,10 @@ namespace Updater.Manager
                                 break;
                             }
 
-                            responseBuider.Append(chars, 0, decoder.GetChars(buffer, 0, readBytes, chars, 0));
+                            responseBuilder.Append(chars, 0, decoder.GetChars(buffer, 0, readBytes, chars, 0));
                         }
 
-                        notice = responseBuider.ToString();
+                        notice = responseBuilder.ToString();
                     }
                 };
 
@@ -663,13 +663,13 @@ namespace Updater.Manager
         {
             Status = UpdateStatus.DOWNLOADING;
 
-            var strError = m_updatePatchV2.DownloadSync((bytes, totalSize) =>
+            var errorCode = m_updatePatchV2.DownloadSync((bytes, totalSize) =>
             {
                 DownloadPercent = bytes * 1.0 / totalSize;
             }
             );
 
-            if (0 != strError)
+            if (0 != errorCode)
             {
                 return m_updatePatchV2.LastError;
             }

@@ -63,8 +63,6 @@ namespace Updater.Manager
         void HandleDeprecatedFile()
         {
             // 统计当前文件md5
-            TimeHelper.GetUNIXTimeStamp();
-
             // 增加容器用于处理损坏文件
             var installPath = UpdateManager.Instance.GetInstallLocation();
             List<string> needDeleteFiles = new List<string>();
@@ -73,10 +71,10 @@ namespace Updater.Manager
             var allDirs = new HashSet<string>(ServerPatchConfig.dirs);
             foreach (var item in ServerPatchConfig.dirs)
             {
-                var file = item.Replace('\\', '/');
-                if (!allDirs.Contains(file))
+                var dir = item.Replace('\\', '/');
+                if (!allDirs.Contains(dir))
                 {
-                    allDirs.Add(file);
+                    allDirs.Add(dir);
                 }
             }
             // Set before the install-path check, so a missing install still leaves a non-null
@@ -228,8 +226,8 @@ namespace Updater.Manager
             // The root itself has no relative name, so the directory check applies only below it.
             if (dir.Length > rootPath.Length)
             {
-                var x = dir.Substring(rootPath.Length + 1).Replace('\\', '/');
-                if (!dirs.Contains(x))
+                var relativeDir = dir.Substring(rootPath.Length + 1).Replace('\\', '/');
+                if (!dirs.Contains(relativeDir))
                 {
                     needDeleteFiles.Add(dir);
                     return;
@@ -268,7 +266,7 @@ namespace Updater.Manager
                 string url = this.m_rootUrl + PATCH_JSON_ZIP;
                 string patchJsonZipPath = System.IO.Path.Combine(PatchPath, PATCH_JSON_ZIP);
                 var ret = DownloadManager.Instance.DownloadSync(url, patchJsonZipPath);
-                if (ret.ErrorCode != 0)
+                if (ret.ErrorCode != UpDownCode.OK)
                 {
                     return false;
                 }
@@ -325,10 +323,10 @@ namespace Updater.Manager
                 // A manifest entry without a size adds 0 to the total.
                 TotalSize = NeedDownloadList.Sum(x =>
                 {
-                    long fileZise;
-                    if (ServerPatchConfig.size.TryGetValue(x, out fileZise))
+                    long fileSize;
+                    if (ServerPatchConfig.size.TryGetValue(x, out fileSize))
                     {
-                        return fileZise;
+                        return fileSize;
                     }
                     else 
                     {
@@ -373,7 +371,7 @@ namespace Updater.Manager
                         // bytes is the running count for the current file.
                         progress?.Invoke(bytesDownload + bytes, TotalSize);
                     });
-                    if (result.ErrorCode != 0)
+                    if (result.ErrorCode != UpDownCode.OK)
                     {
                         LastError = string.Format("DownloadSync Failed:{0}:{1}",needDownloadFile,result.ErrorCode);
                         return result.ErrorCode;

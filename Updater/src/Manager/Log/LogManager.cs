@@ -242,7 +242,7 @@ namespace Updater.Manager.Log
                     dataStream.Write(byteArray, 0, byteArray.Length);
                     dataStream.Close();
                 }
-                request.BeginGetResponse(new AsyncCallback(FinishWebRequest), request);
+                request.BeginGetResponse(FinishWebRequest, request);
             }
             catch (Exception ex)
             {
